@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Net;
 using System.Text.RegularExpressions;
 using System.Web;
-using HttpLinksClient;
 using HotFileClient.Properties;
 using ralrovan;
 
