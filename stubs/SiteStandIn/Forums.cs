@@ -43,6 +43,7 @@ namespace SiteStandIn
             sites["moor-p2m.pl"] = new VBulletin("moor-p2m.pl", "/", "Moor P2M").Serve;
             sites["fuzja.com"] = new VBulletin("fuzja.com", "/forum/", "Fuzja").Serve;
             sites["p2m.com.pl"] = new VBulletin("p2m.com.pl", "/", "P2M").Serve;
+            RegisterOthers(sites);
         }
 
         /// <summary>Keeps the topics whose title or post holds every word of the query; 0 when none does.</summary>

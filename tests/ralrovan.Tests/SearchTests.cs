@@ -8,7 +8,8 @@ namespace ralrovan.Tests
 {
     public class SearchTests
     {
-        static readonly string[] engines = { "ufs.pl", "moor-p2m.pl", "fuzja.com", "p2m.com.pl" };
+        static readonly string[] checkLogin = { "ufs.pl", "moor-p2m.pl", "fuzja.com", "p2m.com.pl", "uploadteam.org", "piramida.org.pl" };
+        static readonly string[] checkHits = { "ufs.pl", "moor-p2m.pl", "fuzja.com", "p2m.com.pl", "uploadteam.org", "piramida.org.pl", "unlimitedfile.pl", "moorteam.pl", "p2m4u.pl" };
 
         public SearchTests()
         {
@@ -17,35 +18,42 @@ namespace ralrovan.Tests
 
         /// <summary>
         /// A broad query spans two result pages: every code of every matching topic is printed
-        /// with the topic's address and its forum path, less the levels the engine skips.
+        /// with the topic's address and its forum path, less the levels the engine skips
+        /// (below 0: only that many last levels are kept).
         /// </summary>
         [Theory]
-        [InlineData("ufs.pl", 1)]
-        [InlineData("moor-p2m.pl", 0)]
-        [InlineData("fuzja.com", 1)]
-        [InlineData("p2m.com.pl", 0)]
-        public void BroadQueryFindsEveryCode(string engine, int skippedLevels)
+        [InlineData("ufs.pl", "film", 1)]
+        [InlineData("moor-p2m.pl", "film", 0)]
+        [InlineData("fuzja.com", "film", 1)]
+        [InlineData("p2m.com.pl", "film", 0)]
+        [InlineData("uploadteam.org", "film", 0)]
+        [InlineData("unlimitedfile.pl", "film", 1)]
+        [InlineData("moorteam.pl", "film", 0)]
+        [InlineData("p2m4u.pl", "film", 1)]
+        [InlineData("mail2you.pl", "film", -1)]
+        [InlineData("piramida.org.pl", "zestaw", 1)]
+        public void BroadQueryFindsEveryCode(string engine, string query, int skippedLevels)
         {
-            Tuple<int, string> run = StartTests.Start("search", engine, "film", "jan", "tajne123");
+            Tuple<int, string> run = StartTests.Start("search", engine, query, "jan", "tajne123");
             Assert.Equal(0, run.Item1);
             string[] lines = run.Item2.Split('\n').Where(l => l.Contains("\t")).ToArray();
             int expected = 0;
-            foreach (Topic topic in Forums.Topics.Where(t => (t.Title + t.Text).ToLower().Contains("film")))
+            foreach (Topic topic in Forums.Topics.Where(t => (t.Title + " " + t.Text).ToLower().Contains(query)))
                 foreach (Match code in Regex.Matches(topic.Text, @"(<<.*?>>)|(Ralrovan://\|.*?\|/)"))
                 {
                     string[] line = lines.Single(l => l.StartsWith(code.Value + "\t")).Split('\t');
                     Assert.Contains(topic.Id.ToString(), line[1]);
-                    Assert.Equal(string.Join(" > ", topic.Path.Skip(skippedLevels)), line[2].TrimEnd('\r'));
+                    Assert.Equal(string.Join(" > ", topic.Path.Skip(skippedLevels < 0 ? topic.Path.Length + skippedLevels : skippedLevels)), line[2].TrimEnd('\r'));
                     expected++;
                 }
-            Assert.Equal(5, expected);
+            Assert.NotEqual(0, expected);
             Assert.Equal(expected, lines.Length);
         }
 
         [Fact]
         public void BadPasswordEndsInBadUsernameOrPassword()
         {
-            foreach (string engine in engines)
+            foreach (string engine in checkLogin)
             {
                 Tuple<int, string> run = StartTests.Start("search", engine, "film", "jan", "zle-haslo");
                 Assert.Equal(1, run.Item1);
@@ -56,7 +64,7 @@ namespace ralrovan.Tests
         [Fact]
         public void NoHitsEndInNothingFound()
         {
-            foreach (string engine in engines)
+            foreach (string engine in checkHits)
             {
                 Tuple<int, string> run = StartTests.Start("search", engine, "xyzzy", "jan", "tajne123");
                 Assert.Equal(1, run.Item1);
