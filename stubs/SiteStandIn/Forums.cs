@@ -44,6 +44,7 @@ namespace SiteStandIn
             sites["fuzja.com"] = new VBulletin("fuzja.com", "/forum/", "Fuzja").Serve;
             sites["p2m.com.pl"] = new VBulletin("p2m.com.pl", "/", "P2M").Serve;
             RegisterOthers(sites);
+            Hosts.Register(sites);
         }
 
         /// <summary>Keeps the topics whose title or post holds every word of the query; 0 when none does.</summary>

@@ -172,17 +172,17 @@ namespace ralrovan.MailClients
             lista.Add(mh);
 
             string strResponse = httpClient.GETResponse(mh.strLink);
-            // Captures the name and the numeric part of a size shown in Mb or Kb.
-            Match mt = Regex.Match(strResponse, @"Downloading <b>(.*?)</b>\s+?<span class=""size"">.*?(\d+\.?\d+?)[MK]b</span>");
+            // Captures the name, the numeric part of the size and its unit, Mb or Kb.
+            Match mt = Regex.Match(strResponse, @"Downloading <b>(.*?)</b>\s+?<span class=""size"">.*?(\d+\.?\d+?)([MK])b</span>");
             string nazwa = mt.Groups[1].Value;
 
             string strSize = mt.Groups[2].Value;
             if (nazwa == "" || strSize == "")
                 throw new Exception("This file has been removed");
 
-            int mul = 1024 * 1024;
-            // Size is always scaled as megabytes and stored as text in strLink: "1.5" gives
-            // 1572864. Kb sizes are scaled the same way.
+            int mul = mt.Groups[3].Value == "K" ? 1024 : 1024 * 1024;
+            // Size is scaled by its unit and stored as text in strLink: "1.5" Mb gives
+            // 1572864, "300" Kb gives 307200.
             mh.strLink = ((int)(float.Parse(strSize, CultureInfo.InvariantCulture) * mul)).ToString();
 
             mh.strSubject = nazwa;
