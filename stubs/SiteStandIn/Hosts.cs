@@ -43,6 +43,8 @@ namespace SiteStandIn
             }
             sites["hotfile.com"] = sites["*.hotfile.com"] = HotFile.Serve;
             sites["api.recaptcha.net"] = HotFile.ReCaptcha;
+            sites["netload.in"] = sites["*.netload.in"] = NetLoad.Serve;
+            sites["api.netload.in"] = NetLoad.Api;
         }
 
         public static HostAccount Account(string host, string login, string password)

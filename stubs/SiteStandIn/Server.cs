@@ -92,6 +92,7 @@ namespace SiteStandIn
     {
         public string Id, User;
         public readonly HashSet<string> Marks = new HashSet<string>();
+        public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
     }
 
     /// <summary>One request and the answer a site builds for it.</summary>
