@@ -45,6 +45,8 @@ namespace SiteStandIn
             sites["api.recaptcha.net"] = HotFile.ReCaptcha;
             sites["netload.in"] = sites["*.netload.in"] = NetLoad.Serve;
             sites["api.netload.in"] = NetLoad.Api;
+            sites["rapidshare.com"] = sites["*.rapidshare.com"] = RapidShare.Serve;
+            sites["api.rapidshare.com"] = RapidShare.Api;
         }
 
         public static HostAccount Account(string host, string login, string password)

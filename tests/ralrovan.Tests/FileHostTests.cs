@@ -21,6 +21,7 @@ namespace ralrovan.Tests
         [Theory]
         [InlineData("hotfile.com", 1)]
         [InlineData("netload.in", 1)]
+        [InlineData("rapidshare.com", 0)]
         public void UploadInfoAndFreeDownload(string host, int captchas)
         {
             foreach (int size in new[] { 300 * 1024, 1536 * 1024 })
@@ -45,6 +46,7 @@ namespace ralrovan.Tests
         [Theory]
         [InlineData("hotfile.com")]
         [InlineData("netload.in")]
+        [InlineData("rapidshare.com")]
         public void AccountDownloadResumesPartialFile(string host)
         {
             string file = StandIn.NewFile("konto.bin", 200000);
@@ -80,6 +82,16 @@ namespace ralrovan.Tests
             Tuple<int, string> run = StartTests.Start("info", host, links[0]);
             Assert.Equal(1, run.Item1);
             Assert.Contains("This file has been removed", run.Item2);
+        }
+
+        [Fact]
+        public void RapidShareQuotaByAccountKind()
+        {
+            Assert.Contains("Traffic left: 4.77 GB", StartTests.Start("quota", "rapidshare.com", "premium1", "sekret").Item2);
+            Assert.Contains("Collector's account", StartTests.Start("quota", "rapidshare.com", "kolekcja", "sekret").Item2);
+            Tuple<int, string> run = StartTests.Start("quota", "rapidshare.com", "premium1", "zle");
+            Assert.Equal(1, run.Item1);
+            Assert.Contains("Account invalid!", run.Item2);
         }
     }
 }
