@@ -19,7 +19,8 @@ namespace SiteStandIn
     public class HostAccount
     {
         public string Host, Login, Password, Kind;
-        public long TrafficLeft;
+        /// <summary>RapidShare: the traffic left, in KB; Volný: the free space, in bytes.</summary>
+        public long Left;
     }
 
     public static class Hosts
@@ -39,7 +40,7 @@ namespace SiteStandIn
             {
                 string[] f = line.Split(' ');
                 if (f[0] == "account")
-                    accounts.Add(new HostAccount { Host = f[1], Login = f[2], Password = f[3], Kind = f[4], TrafficLeft = f.Length > 5 ? long.Parse(f[5]) : 0 });
+                    accounts.Add(new HostAccount { Host = f[1], Login = f[2], Password = f[3], Kind = f[4], Left = f.Length > 5 ? long.Parse(f[5]) : 0 });
             }
             sites["hotfile.com"] = sites["*.hotfile.com"] = HotFile.Serve;
             sites["api.recaptcha.net"] = HotFile.ReCaptcha;
@@ -47,11 +48,23 @@ namespace SiteStandIn
             sites["api.netload.in"] = NetLoad.Api;
             sites["rapidshare.com"] = sites["*.rapidshare.com"] = RapidShare.Serve;
             sites["api.rapidshare.com"] = RapidShare.Api;
+            sites["sluzby.volny.cz"] = Volny.Register;
+            sites["mail.volny.cz"] = Volny.Mail;
         }
 
         public static HostAccount Account(string host, string login, string password)
         {
             return accounts.Find(a => a.Host == host && a.Login == login && a.Password == password);
+        }
+
+        public static bool Exists(string host, string login)
+        {
+            return accounts.Exists(a => a.Host == host && a.Login == login);
+        }
+
+        public static void Add(HostAccount account)
+        {
+            accounts.Add(account);
         }
 
         public static StoredFile Store(string name, byte[] data)

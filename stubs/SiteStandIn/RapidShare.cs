@@ -28,7 +28,7 @@ namespace SiteStandIn
             {
                 HostAccount account = Hosts.Account("rapidshare.com", rq["login"], rq["password"]);
                 if (account != null && account.Kind == "premium" && rq["type"] == "prem")
-                    rq.Html("accountid=" + account.Login + "\ntype=prem\npremkbleft=" + account.TrafficLeft + "\n");
+                    rq.Html("accountid=" + account.Login + "\ntype=prem\npremkbleft=" + account.Left + "\n");
                 else if (account != null && account.Kind == "collector" && rq["type"] == "col")
                     rq.Html("accountid=" + account.Login + "\ntype=col\npoints=0\n");
                 else
