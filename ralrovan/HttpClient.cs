@@ -98,10 +98,8 @@ namespace ralrovan
         /// <summary>Posts and returns the response's Set-Cookie values, one string per cookie, in order.</summary>
         public string[] GetCookies(string url, string postData, string refererUrl, bool redirect)
         {
-            bool allow = AllowRedir;
-            AllowRedir = redirect;
             HttpWebRequest request = Create(url, "POST");
-            AllowRedir = allow;
+            request.AllowAutoRedirect = redirect;
             if (refererUrl != "")
                 request.Referer = refererUrl;
             request.ContentType = "application/x-www-form-urlencoded";

@@ -10,7 +10,7 @@ namespace ralrovan
     /// </summary>
     public static class Lang
     {
-        public const string FileName = "Lang.ini";
+        const string FileName = "Lang.ini";
         static Dictionary<string, string> values;
 
         public static string GetValue(string section, string key)

@@ -51,7 +51,8 @@ namespace ralrovan.MailClients
         public void EnterToken(TokenEventArgs e)
         {
             if (e.Image != null)
-                TokenText = new ralrovan.EnterToken(e.Image, "", "") { Owner = e.Parent }.Ret()[0];
+                using (ralrovan.EnterToken dialog = new ralrovan.EnterToken(e.Image, "", "") { Owner = e.Parent })
+                    TokenText = dialog.Ret()[0];
             else
                 Thread.Sleep(e.Milliseconds);
         }

@@ -50,25 +50,17 @@ namespace ralrovan.Tests
             Assert.Equal(expected, lines.Length);
         }
 
-        [Fact]
-        public void BadPasswordEndsInBadUsernameOrPassword()
+        /// <summary>On every engine that checks for it, a bad password ends in BadUsernameOrPassword and no hits in NothingFound.</summary>
+        [Theory]
+        [InlineData("zle-haslo", "film", "BadUsernameOrPassword")]
+        [InlineData("tajne123", "xyzzy", "NothingFound")]
+        public void FailureEndsInLanguageText(string password, string query, string key)
         {
-            foreach (string engine in checkLogin)
+            foreach (string engine in key == "NothingFound" ? checkHits : checkLogin)
             {
-                Tuple<int, string> run = StartTests.Start("search", engine, "film", "jan", "zle-haslo");
+                Tuple<int, string> run = StartTests.Start("search", engine, query, "jan", password);
                 Assert.Equal(1, run.Item1);
-                Assert.Contains(Lang.GetValue("Search", "BadUsernameOrPassword"), run.Item2);
-            }
-        }
-
-        [Fact]
-        public void NoHitsEndInNothingFound()
-        {
-            foreach (string engine in checkHits)
-            {
-                Tuple<int, string> run = StartTests.Start("search", engine, "xyzzy", "jan", "tajne123");
-                Assert.Equal(1, run.Item1);
-                Assert.Contains(Lang.GetValue("Search", "NothingFound"), run.Item2);
+                Assert.Contains(Lang.GetValue("Search", key), run.Item2);
             }
         }
     }
