@@ -36,9 +36,15 @@ namespace ralrovan
         HttpWebRequest Post(string url, string postData)
         {
             HttpWebRequest request = Create(url, "POST");
+            SendForm(request, postData);
+            return request;
+        }
+
+        /// <summary>Sends postData as the request's form-urlencoded body.</summary>
+        static void SendForm(HttpWebRequest request, string postData)
+        {
             request.ContentType = "application/x-www-form-urlencoded";
             Send(request, Encoding.UTF8.GetBytes(postData));
-            return request;
         }
 
         static void Send(HttpWebRequest request, byte[] body)
@@ -102,8 +108,7 @@ namespace ralrovan
             request.AllowAutoRedirect = redirect;
             if (refererUrl != "")
                 request.Referer = refererUrl;
-            request.ContentType = "application/x-www-form-urlencoded";
-            Send(request, Encoding.UTF8.GetBytes(postData));
+            SendForm(request, postData);
             Response(request).Close();
             return myResponse.Headers.GetValues("Set-Cookie") ?? new string[0];
         }
@@ -122,8 +127,7 @@ namespace ralrovan
             HttpWebRequest request = Create(url, "POST");
             if (start > 0)
                 request.AddRange(start);
-            request.ContentType = "application/x-www-form-urlencoded";
-            Send(request, Encoding.UTF8.GetBytes(postData));
+            SendForm(request, postData);
             return Response(request);
         }
 

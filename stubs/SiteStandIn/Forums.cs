@@ -156,17 +156,17 @@ namespace SiteStandIn
                 Topic(rq, Forums.Find(rq["p"]), true);
             else if (page == "thx.php" && host == "fuzja.com")
             {
-                session.Marks.Add(rq["postid"]);
+                session.Values["thanked " + rq["postid"]] = "";
                 rq.Html("<html><body>Dziękujemy za podziękowanie.</body></html>");
             }
             else if (page == "showthread.php")
-                Topic(rq, Forums.Find(rq["t"]), session.Marks.Contains(rq["t"]));
+                Topic(rq, Forums.Find(rq["t"]), session.Values.ContainsKey("thanked " + rq["t"]));
             else if (Regex.IsMatch(page, @"^(f\d+/\d+-.*|.*-\d+\.html|\d+)$"))
             {
                 // The topics' addresses by title: f2/101-title.html (fuzja.com), title-101.html (p2m.com.pl), or the bare 101.
                 Match m = Regex.Match(page, @"^(?:f\d+/(\d+)-.*|.*-(\d+)\.html|(\d+))$");
                 string id = m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value;
-                Topic(rq, Forums.Find(id), session.Marks.Contains(id));
+                Topic(rq, Forums.Find(id), session.Values.ContainsKey("thanked " + id));
             }
             else
                 rq.NotFound();

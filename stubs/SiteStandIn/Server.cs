@@ -91,7 +91,6 @@ namespace SiteStandIn
     public class Session
     {
         public string Id, User;
-        public readonly HashSet<string> Marks = new HashSet<string>();
         public readonly Dictionary<string, string> Values = new Dictionary<string, string>();
     }
 
