@@ -218,8 +218,9 @@ namespace SiteStandIn
             string header = "<span class=\"maintitle\">Znalezionych wyników: {4}</span>\n<span class=\"nav\">Strona <b>{0}</b> z <b>{1}</b></span>";
             string link = "<a href=\"search.php?search_id=" + id + "&amp;sid=" + session.Id + "&amp;start=";
             header += "\nIdź do strony ";
+            // piramida links every page of its list, the current one too, so even one page carries search_id and sid
             for (int page = 1; page <= range[0]; page++)
-                header += (page > 1 ? ", " : "") + (page == number ? "<b>" + page + "</b>" : link + (page - 1) * size + "\">" + page + "</a>");
+                header += (page > 1 ? ", " : "") + (page == number && host != "piramida.org.pl" ? "<b>" + page + "</b>" : link + (page - 1) * size + "\">" + page + "</a>");
             if (number < range[0])
                 header += "&nbsp;&nbsp;" + link + number * size + "\" title=\"Dalej\">Dalej</a>";
             if (host == "piramida.org.pl")

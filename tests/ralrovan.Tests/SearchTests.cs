@@ -17,7 +17,7 @@ namespace ralrovan.Tests
         }
 
         /// <summary>
-        /// A broad query spans two result pages: every code of every matching topic is printed
+        /// A broad query spans two result pages (piramida's "film" fits on one): every code of every matching topic is printed
         /// with the topic's address and its forum path, less the levels the engine skips
         /// (below 0: only that many last levels are kept).
         /// </summary>
@@ -31,6 +31,7 @@ namespace ralrovan.Tests
         [InlineData("moorteam.pl", "film", 0)]
         [InlineData("p2m4u.pl", "film", 1)]
         [InlineData("mail2you.pl", "film", -1)]
+        [InlineData("piramida.org.pl", "film", 1)]
         [InlineData("piramida.org.pl", "zestaw", 1)]
         public void BroadQueryFindsEveryCode(string engine, string query, int skippedLevels)
         {
