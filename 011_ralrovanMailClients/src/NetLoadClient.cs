@@ -160,7 +160,7 @@ namespace ralrovan.MailClients
         public override void UploadHTTP(Task zadanie, string[] to, string subject, string text, string file, string attName)
         {
             string site = httpClient.GETResponse("http://api.netload.in/getserver.php");
-            string postdata = "auth=" + AUTH + "&modus=file_upload&file=file_link";
+            string postdata = "auth=" + AUTH + "&modus=file_upload&file=file_link&";
 
             if (konto.login != "")
                 postdata += "user_id=" + konto.login + "&user_password=" + konto.haslo + "&";

@@ -34,7 +34,7 @@ namespace SiteStandIn
             if (rq.Host != "netload.in" && rq.Path == "/upload.php")
             {
                 rq.ContentType = "text/plain; charset=utf-8";
-                if (rq["auth"] == "" || rq["modus"] != "file_upload")
+                if (rq["auth"] == "" || rq["modus"] != "file_upload" || (rq["user_id"] != "" && Hosts.Account("netload.in", rq["user_id"], rq["user_password"]) == null))
                     rq.Html("prepare_failed");
                 else if (!rq.Files.ContainsKey("file_link"))
                     rq.Html("upload_failed");

@@ -85,6 +85,16 @@ namespace ralrovan.Tests
         }
 
         [Fact]
+        public void NetLoadUploadCarriesTheAccount()
+        {
+            string file = StandIn.NewFile("konto.bin", 5000);
+            Tuple<int, string> run = StartTests.Start("upload", "netload.in", file, "premium1", "zle");
+            Assert.Equal(1, run.Item1);
+            Assert.Contains("Upload Failed - prepare_failed", run.Item2);
+            Assert.StartsWith("http://netload.in/datei", StandIn.Upload("netload.in", file, "premium1", "sekret")[0]);
+        }
+
+        [Fact]
         public void RapidShareQuotaByAccountKind()
         {
             Assert.Contains("Traffic left: 4.77 GB", StartTests.Start("quota", "rapidshare.com", "premium1", "sekret").Item2);
