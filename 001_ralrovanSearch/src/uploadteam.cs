@@ -55,6 +55,7 @@ namespace ralrovan.Search
             
             OnSearchProgress(new SearchProgressEventArgs(30));
             MatchCollection result_matches = Regex.Matches(response, @"index\.php\?showtopic=(\d+)", RegexOptions.IgnoreCase);
+            string searchid = Regex.Match(response, @"searchid=(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
             MatchCollection mc = Regex.Matches(response, @"Strona (\d+) z (\d+)", RegexOptions.IgnoreCase);
             int pages = 0;
             try
@@ -75,7 +76,7 @@ namespace ralrovan.Search
             }
             catch
             {
-                number_of_topics = 0;
+                number_of_topics = result_matches.Count;
             }
 
             int fetched_topic = 0;
@@ -85,14 +86,14 @@ namespace ralrovan.Search
                 if (pageiterator > 1)
                 {
                     http.Clean();
-                    response = http.GETResponse("http://uploadteam.org/search.php?page=" + pageiterator.ToString() + "&searchid=");
-                    result_matches = Regex.Matches(response, @"showthread\.php\?t=(\d+)", RegexOptions.IgnoreCase);
+                    response = http.GETResponse("http://uploadteam.org/search.php?page=" + pageiterator.ToString() + "&searchid=" + searchid);
+                    result_matches = Regex.Matches(response, @"index\.php\?showtopic=(\d+)", RegexOptions.IgnoreCase);
                 }
 
                 string lastid = "";
                 for (ushort i = 0; i < result_matches.Count; i++)
                 {
-                    int prc = (int)((float)fetched_topic * 100 / number_of_topics + 30);
+                    int prc = (int)((float)fetched_topic * 70 / number_of_topics + 30);
                     OnSearchProgress(new SearchProgressEventArgs(prc));
                     if (result_matches[i].Groups[1].Value != lastid)
                     {

@@ -104,7 +104,7 @@ namespace ralrovan.Search
                 string prev_id = "";
                 for (ushort i2 = 0; i2 < itemMCol_t.Count; i2++)
                 {
-                    int progress = (int)((actual) * 100.0f / resultsCount + 30);
+                    int progress = (int)((actual) * 70.0f / resultsCount + 30);
                     OnSearchProgress(new SearchProgressEventArgs(progress));
 
                     if (itemMCol_t[i2].Groups[1].Value == prev_id) continue;

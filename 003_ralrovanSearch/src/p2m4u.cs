@@ -57,7 +57,7 @@ namespace ralrovan.Search
         public void Search(string query, string login, string pass)
         {
             HttpClient cl = new HttpClient();
-            string r = cl.POSTResponse("http://p2m4u.pl/index.php?form=UserLogin", "loginUsername=" + login + "&loginPassword=" + pass + "&url=%2Findex.php&s=" + System.Guid.NewGuid().ToString().Replace("-", "") + "&x=14&y=12&useCookies=1");
+            string r = cl.POSTResponse("http://p2m4u.pl/index.php?form=UserLogin", "loginUsername=" + Tools.UrlEncode(login) + "&loginPassword=" + Tools.UrlEncode(pass) + "&url=%2Findex.php&s=" + System.Guid.NewGuid().ToString().Replace("-", "") + "&x=14&y=12&useCookies=1");
 
             OnSearchProgress(new SearchProgressEventArgs(10));
 
@@ -87,7 +87,7 @@ namespace ralrovan.Search
             for (ushort i = 1; i <= pages; i++)
             {
                 string lastID = "";
-                for (ushort j = 0; j < m.Count; j++) { int val = (int)((float)pr / ((float)count / 100) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
+                for (ushort j = 0; j < m.Count; j++) { int val = (int)((float)pr / ((float)count / 80) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
                 {
                     lastID = m[j].Groups[1].Value;
                     r = cl.GETResponse("http://p2m4u.pl/index.php?page=Thread&postID="+m[j].Groups[1].Value);

@@ -43,6 +43,7 @@ namespace ralrovan.Search
                 throw new Exception(Lang.GetValue("Search", "NothingFound"));
 
             MatchCollection matches = Regex.Matches(response, @"showthread\.php\?tid=(\d+)", RegexOptions.IgnoreCase);
+            string searchid = Regex.Match(response, @"searchid=(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
             MatchCollection matches1 = Regex.Matches(response, @"Strona (\d+) z (\d+)", RegexOptions.IgnoreCase);
 
             int endPage = 0;
@@ -71,13 +72,13 @@ namespace ralrovan.Search
                 if (o > 1)
                 {
                     client.Clean();
-                    response = client.POSTResponse("http://moorteam.pl/search.php?page=" + o.ToString() + "&searchid=", "searchid=");
+                    response = client.POSTResponse("http://moorteam.pl/search.php?page=" + o.ToString() + "&searchid=" + searchid, "searchid=" + searchid);
                     matches = Regex.Matches(response, @"showthread\.php\?tid=(\d+)", RegexOptions.IgnoreCase);
                 }
                 string lastId = "";
                 for (ushort i = 0; i < matches.Count; i++)
                 {
-                    int val = (int)((parsed * 100.0f) / all + 20.0f);
+                    int val = (int)((parsed * 80.0f) / all + 20.0f);
                     this.OnSearchProgress(new SearchProgressEventArgs(val));
 
                     if (matches[i].Groups[1].Value == lastId)

@@ -35,7 +35,7 @@ namespace ralrovan.Search
             HttpClient HTTPClient = new HttpClient();
             string response;
 
-            response = HTTPClient.POSTResponse("http://moor-p2m.pl/login.php?do=login", "vb_login_username=" + login + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
+            response = HTTPClient.POSTResponse("http://moor-p2m.pl/login.php?do=login", "vb_login_username=" + Tools.UrlEncode(login) + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
             OnSearchProgress(new SearchProgressEventArgs(10));
             if (response.Contains("invalid username"))
                 throw new Exception(Lang.GetValue("Search", "BadUsernameOrPassword"));
@@ -80,7 +80,7 @@ namespace ralrovan.Search
             MC_Foundall = Regex.Matches(response, "wyniki (\\d+) do (\\d+) z (\\d+)", RegexOptions.IgnoreCase);
             int All = 0;
             try { All = Convert.ToInt32(MC_Foundall[0].Groups[3].Value); }
-            catch { All = 0; }
+            catch { All = MC_Topics.Count; }
 
             //Scan each page for links
             ushort i;
@@ -99,7 +99,7 @@ namespace ralrovan.Search
                 string _prev_topicid = "";
                 for (ushort i2 = 0; i2 < MC_Topics.Count; i2++)
                 {
-                    int percent = (int)(LinksScanned * 100f / All + 30f);
+                    int percent = (int)(LinksScanned * 70f / All + 30f);
                     OnSearchProgress(new SearchProgressEventArgs(percent));
                     if (MC_Topics[i2].Groups[1].Value == _prev_topicid)
                         continue;

@@ -77,7 +77,7 @@ namespace ralrovan.Search
                 http.cookies.Add(new Uri("http://www.mail2you.pl/"), new Cookie(http.myResponse.Cookies[i].Name, http.myResponse.Cookies[i].Value));
             }
 
-            html = http.POSTResponse("http://www.mail2you.pl/login.php", "username=" + login + "&password=" + pass + "&login=");
+            html = http.POSTResponse("http://www.mail2you.pl/login.php", "username=" + Tools.UrlEncode(login) + "&password=" + Tools.UrlEncode(pass) + "&login=");
             OnSearchProgress(new SearchProgressEventArgs(10));
             html = http.POSTResponse("http://www.mail2you.pl/search.php?stype=f", "search_keywords=" + Tools.UrlEncode(query));
             MatchCollection matches;
@@ -114,7 +114,7 @@ namespace ralrovan.Search
                     //nowy link
                     html = http.GETResponse("http://www.mail2you.pl/" + next.Replace("&amp;", "&"));
                 }
-                OnSearchProgress(new SearchProgressEventArgs((int)(strona * 100.0f / stronmax + 20f)));
+                OnSearchProgress(new SearchProgressEventArgs((int)(strona * 80.0f / stronmax + 20f)));
                 string[] lines = html.Split(new string[] { "folder.gif" }, StringSplitOptions.RemoveEmptyEntries);
 
                 for (int i = 1; i < lines.Length; i++)

@@ -44,7 +44,7 @@ namespace ralrovan.Search
         {
             HttpClient client = new HttpClient();
 
-            string response = client.POSTResponse("http://fuzja.com/forum/login.php?do=login", "vb_login_username=" + login + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
+            string response = client.POSTResponse("http://fuzja.com/forum/login.php?do=login", "vb_login_username=" + Tools.UrlEncode(login) + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
             OnSearchProgress(new SearchProgressEventArgs(10));
 
             if (response.Contains("invalid username"))
@@ -101,7 +101,7 @@ namespace ralrovan.Search
             }
             catch
             {
-                totalResults = 0;
+                totalResults = collection.Count;
             }
 
             int processed = 0;
@@ -114,14 +114,14 @@ namespace ralrovan.Search
                    
                     response = client.POSTResponse("http://fuzja.com/forum/search.php?page=" + i.ToString() + "&searchid=" + searchId, @"searchid=" + searchId);
 
-                    collection = Regex.Matches(response, @"showthread.php\?t=(\d+)", RegexOptions.IgnoreCase);
+                    collection = Regex.Matches(response, @"(showthread\.php\?t=\d+)", RegexOptions.IgnoreCase);
                 }
                 
                 string id = "";
 
                 for (ushort z = 0; z < collection.Count; z++)
                 {
-                    int progress = (int)(processed * 100f / totalResults + 30f);
+                    int progress = (int)(processed * 70f / totalResults + 30f);
                     OnSearchProgress(new SearchProgressEventArgs(progress));
 
                     if (collection[z].Groups[1].Value != id)

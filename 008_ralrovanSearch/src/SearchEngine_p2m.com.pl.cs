@@ -40,7 +40,7 @@ namespace ralrovan.Search
 			string s;
 
 			s = g.POSTResponse("http://p2m.com.pl/login.php?do=login",
-								"vb_login_username=" + login +
+								"vb_login_username=" + Tools.UrlEncode(login) +
 								"&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" +
 								Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(ralrovan.Tools.StrToEnt(pass))
 							  );
@@ -89,7 +89,7 @@ namespace ralrovan.Search
 			}
 			catch
 			{
-				allResCount = 0;
+				allResCount = mcTopics.Count;
 			}
 
             Int32 PercentCounter = 0;
@@ -106,7 +106,7 @@ namespace ralrovan.Search
 
                 for (UInt16 x = 0; x < mcTopics.Count; x++)
                 {
-                    OnSearchProgress(new SearchProgressEventArgs((int)(PercentCounter * 100f / allResCount + 30f)));
+                    OnSearchProgress(new SearchProgressEventArgs((int)(PercentCounter * 70f / allResCount + 30f)));
 					if (mcTopics[x].Groups[1].Value == prevs) continue;
 
 					prevs = mcTopics[x].Groups[1].Value;

@@ -82,7 +82,7 @@ namespace ralrovan.Search
                 string prevUrl = "";
                 for (ushort ii = 0; ii < mTopics.Count; ++ii)
                 {
-                    int prog = (int)(nii * 100f / nCount + 20f);
+                    int prog = (int)(nii * 80f / nCount + 20f);
                     OnSearchProgress(new SearchProgressEventArgs(prog));
                     if (mTopics[ii].Groups[1].Value == prevUrl)
                         continue;

@@ -60,7 +60,7 @@ namespace ralrovan.MailClients
             if (konto.login != "")
             {
                 httpClient.referer = mh.strLink;
-                string[] headers = httpClient.GetCookies("http://netload.in/index.php", "txtuser=" + konto.login + "&txtpass=" + konto.haslo + "&txtcheck=login&txtlogin=", "", false);
+                string[] headers = httpClient.GetCookies("http://netload.in/index.php", "txtuser=" + HttpUtility.UrlEncode(konto.login) + "&txtpass=" + HttpUtility.UrlEncode(konto.haslo) + "&txtcheck=login&txtlogin=", "", false);
                 httpClient.cookies.SetCookies(new Uri("http://netload.in/"), headers[2].Replace("; ", ","));
                 HttpWebResponse response = httpClient.StreamResponse2(mh.strLink, start);
 
@@ -163,7 +163,7 @@ namespace ralrovan.MailClients
             string postdata = "auth=" + AUTH + "&modus=file_upload&file=file_link&";
 
             if (konto.login != "")
-                postdata += "user_id=" + konto.login + "&user_password=" + konto.haslo + "&";
+                postdata += "user_id=" + HttpUtility.UrlEncode(konto.login) + "&user_password=" + HttpUtility.UrlEncode(konto.haslo) + "&";
 
             string result = httpClient.SendFile2(zadanie, site, postdata, "file_link", "", file, attName);
             if (result.Contains("upload_failed") || result.Contains("prepare_failed"))

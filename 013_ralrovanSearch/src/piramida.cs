@@ -76,7 +76,7 @@ namespace ralrovan.Search
 			int all_results=0;
 			
 			try{ all_results = int.Parse(results[0].Groups[1].Value); }
-			catch { all_results = 0;}
+			catch { all_results = viewtopics.Count;}
 			
 			int progres=0;
 			
@@ -98,7 +98,7 @@ namespace ralrovan.Search
 					{
 						currentUrls.Add(int.Parse(viewtopics[i].Groups[1].Value));
 						
-						int proc = (int)(progres*100.0f/all_results + 30);
+						int proc = (int)(progres*70.0f/all_results + 30);
 						OnSearchProgress(new SearchProgressEventArgs(proc));
 						
 						if(viewtopics[i].Groups[1].Value != lastMatch)

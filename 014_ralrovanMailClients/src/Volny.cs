@@ -82,6 +82,7 @@ namespace ralrovan.MailClients
 				}
 
 			EnterToken(new TokenEventArgs((Image)btm));
+			btm.Dispose();
 
 			string encLogin = WebUtility.UrlEncode(login);
 			string encHaslo = WebUtility.UrlEncode(haslo);

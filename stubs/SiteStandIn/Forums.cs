@@ -23,8 +23,6 @@ namespace SiteStandIn
         public static readonly List<Topic> Topics = new List<Topic>();
         /// <summary>Each search made: its topics; its search id is its place here plus one.</summary>
         static readonly List<List<Topic>> searches = new List<List<Topic>>();
-        /// <summary>The last search made on each host, for next pages asked without a search id.</summary>
-        static readonly Dictionary<string, int> lastSearch = new Dictionary<string, int>();
 
         public static void Register(Dictionary<string, Action<Request>> sites)
         {
@@ -48,21 +46,21 @@ namespace SiteStandIn
         }
 
         /// <summary>Keeps the topics whose title or post holds every word of the query; 0 when none does.</summary>
-        public static int Search(string host, string query)
+        public static int Search(string query)
         {
             string[] words = query.ToLowerInvariant().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             List<Topic> found = Topics.Where(t => words.Length > 0 && words.All(w => (t.Title + " " + t.Text).ToLowerInvariant().Contains(w))).ToList();
             if (found.Count == 0)
                 return 0;
             searches.Add(found);
-            return lastSearch[host] = searches.Count;
+            return searches.Count;
         }
 
-        /// <summary>The topics of a search; the host's last search where no id is given.</summary>
-        public static List<Topic> Results(string host, string searchId)
+        /// <summary>The topics of a search, by its id.</summary>
+        public static List<Topic> Results(string searchId)
         {
             int id;
-            if (!int.TryParse(searchId, out id) && !lastSearch.TryGetValue(host, out id))
+            if (!int.TryParse(searchId, out id))
                 return new List<Topic>();
             return id > 0 && id <= searches.Count ? searches[id - 1] : new List<Topic>();
         }
@@ -142,7 +140,7 @@ namespace SiteStandIn
                     + (session.User == null ? "" : ", witaj " + session.User) + "\n<form action=\"search.php?do=process\" method=\"post\"><input type=\"hidden\" name=\"securitytoken\" value=\"" + token + "\" /></form></body></html>");
             else if (page == "search.php" && rq.Query["do"] == "process")
             {
-                int id = rq.Form["securitytoken"] != null && rq.Form["securitytoken"] != token ? -1 : Forums.Search(host, rq["query"]);
+                int id = rq.Form["securitytoken"] != null && rq.Form["securitytoken"] != token ? -1 : Forums.Search(rq["query"]);
                 if (id < 0)
                     rq.Html("<html><body>Twój token bezpieczeństwa jest nieprawidłowy.</body></html>");
                 else if (id == 0)
@@ -161,11 +159,11 @@ namespace SiteStandIn
             }
             else if (page == "showthread.php")
                 Topic(rq, Forums.Find(rq["t"]), session.Values.ContainsKey("thanked " + rq["t"]));
-            else if (Regex.IsMatch(page, @"^(f\d+/\d+-.*|.*-\d+\.html|\d+)$"))
+            else if (Regex.IsMatch(page, @"^(f\d+/\d+-.*|.*-\d+\.html)$"))
             {
-                // The topics' addresses by title: f2/101-title.html (fuzja.com), title-101.html (p2m.com.pl), or the bare 101.
-                Match m = Regex.Match(page, @"^(?:f\d+/(\d+)-.*|.*-(\d+)\.html|(\d+))$");
-                string id = m.Groups[1].Value + m.Groups[2].Value + m.Groups[3].Value;
+                // The topics' addresses by title: f2/101-title.html (fuzja.com) or title-101.html (p2m.com.pl).
+                Match m = Regex.Match(page, @"^(?:f\d+/(\d+)-.*|.*-(\d+)\.html)$");
+                string id = m.Groups[1].Value + m.Groups[2].Value;
                 Topic(rq, Forums.Find(id), session.Values.ContainsKey("thanked " + id));
             }
             else
@@ -174,7 +172,7 @@ namespace SiteStandIn
 
         void Results(Request rq)
         {
-            List<Topic> found = Forums.Results(host, rq["searchid"]);
+            List<Topic> found = Forums.Results(rq["searchid"]);
             int number = rq["page"] == "" ? 1 : int.Parse(rq["page"]);
             int size = rq["pp"] == "" ? PageSize : int.Parse(rq["pp"]);
             int[] range = Forums.Page(found.Count, number, size);

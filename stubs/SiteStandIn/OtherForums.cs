@@ -20,6 +20,8 @@ namespace SiteStandIn
         }
 
         internal const string NothingFound = "<html><body>Przepraszamy, nie znaleziono wyników dla podanych słów.</body></html>";
+        /// <summary>p2m4u.pl, mail2you.pl and piramida.org.pl let only members search.</summary>
+        internal const string LoginFirst = "<html><body>Musisz się zalogować, aby szukać.</body></html>";
 
         /// <summary>Checks a login posted in plain text and keeps it in the session.</summary>
         internal static bool Login(Request rq, Session session, string user, string password)
@@ -53,6 +55,12 @@ namespace SiteStandIn
             return html.Append("</body></html>").ToString();
         }
 
+        /// <summary>The link to a search's next page (search.php?page=&amp;searchid=), where it has one.</summary>
+        internal static string Next(string id, int number, int size)
+        {
+            return number < Page(Results(id).Count, number, size)[0] ? "\n<a href=\"search.php?page=" + (number + 1) + "&amp;searchid=" + id + "\">Następna</a>" : "";
+        }
+
         static void MyBB(Request rq)
         {
             Session session = rq.Session("mybbuser");
@@ -60,14 +68,14 @@ namespace SiteStandIn
                 Login(rq, session, "username", "password");
             else if (rq.Path == "/search.php" && rq["action"] == "do_search")
             {
-                int id = Search("moorteam.pl", rq["keywords"]);
+                int id = Search(rq["keywords"]);
                 if (id == 0)
                     rq.Html(NothingFound);
                 else
-                    MyBBResults(rq, Results("moorteam.pl", id.ToString()), 1);
+                    MyBBResults(rq, id.ToString(), 1);
             }
             else if (rq.Path == "/search.php")
-                MyBBResults(rq, Results("moorteam.pl", rq["searchid"]), int.Parse(rq.Query["page"]));
+                MyBBResults(rq, rq["searchid"], int.Parse(rq.Query["page"]));
             else if (rq.Path == "/showthread.php" && Find(rq["tid"]) != null)
             {
                 Topic topic = Find(rq["tid"]);
@@ -77,9 +85,9 @@ namespace SiteStandIn
                 rq.NotFound();
         }
 
-        static void MyBBResults(Request rq, List<Topic> found, int number)
+        static void MyBBResults(Request rq, string id, int number)
         {
-            rq.Html(ResultsPage(found, number, 3, "<div class=\"pagination\">Strona {0} z {1}</div><div>Pokazano wyniki {2} do {3} z {4}</div>",
+            rq.Html(ResultsPage(Results(id), number, 3, "<div class=\"pagination\">Strona {0} z {1}</div><div>Pokazano wyniki {2} do {3} z {4}</div>" + Next(id, number, 3),
                 t => "<a href=\"showthread.php?tid=" + t.Id + "\">" + t.Title + "</a>"));
         }
 
@@ -88,13 +96,15 @@ namespace SiteStandIn
             Session session = rq.Session("wcf_cookieHash");
             if (rq.Query["form"] == "UserLogin")
                 Login(rq, session, "loginUsername", "loginPassword");
+            else if (rq.Query["form"] == "search" && session.User == null)
+                rq.Html(LoginFirst);
             else if (rq.Query["form"] == "search")
             {
-                int id = Search("p2m4u.pl", rq["q"]);
+                int id = Search(rq["q"]);
                 if (id == 0)
                     rq.Html(NothingFound);
                 else
-                    rq.Html(ResultsPage(Results("p2m4u.pl", id.ToString()), 1, 20, "<div>Strona {0} z {1}</div><div>Wyświetlanie rezultatów {2}-{3} z {4}</div>",
+                    rq.Html(ResultsPage(Results(id.ToString()), 1, 20, "<div>Strona {0} z {1}</div><div>Wyświetlanie rezultatów {2}-{3} z {4}</div>",
                         t => "<a href=\"index.php?page=Thread&amp;postID=" + t.Id + "#post" + t.Id + "\">" + t.Title + "</a>"));
             }
             else if (rq.Query["page"] == "Thread" && Find(rq["postID"]) != null)
@@ -112,7 +122,8 @@ namespace SiteStandIn
 
     /// <summary>
     /// Stand-in for the Invision Board forums uploadteam.org and uf.hostsol.pl: login by act=Login,
-    /// search (uf.hostsol.pl answers it with a refresh to the results), showtopic with its navstrip.
+    /// search (uf.hostsol.pl answers it with a refresh to the results), later pages by search.php?page=&amp;searchid=,
+    /// showtopic with its navstrip.
     /// </summary>
     class Invision
     {
@@ -133,18 +144,18 @@ namespace SiteStandIn
                 Forums.Login(rq, session, "UserName", "PassWord");
             else if (rq.Path.StartsWith("/search.html") || rq.Query["act"] == "Search" && rq.Query["CODE"] == "01")
             {
-                int id = Forums.Search(host, rq["keywords"]);
+                int id = Forums.Search(rq["keywords"]);
                 if (id == 0)
                     rq.Html(Forums.NothingFound);
                 else if (host == "uf.hostsol.pl")
                     rq.Html("<html><head><meta http-equiv=\"refresh\" content=\"1; url=http://" + host + "/index.php?act=Search&amp;CODE=show&amp;searchid=" + id + "&amp;result_type=topics\"></head><body>Trwa wyszukiwanie...</body></html>");
                 else
-                    Results(rq, Forums.Results(host, id.ToString()), 1, "index.php?showtopic=");
+                    Results(rq, id.ToString(), 1);
             }
             else if (rq.Query["act"] == "Search")
-                Results(rq, Forums.Results(host, rq["searchid"]), 1, "index.php?showtopic=");
+                Results(rq, rq["searchid"], 1);
             else if (rq.Path == "/search.php")
-                Results(rq, Forums.Results(host, rq["searchid"]), int.Parse(rq["page"]), "showthread.php?t=");
+                Results(rq, rq["searchid"], int.Parse(rq["page"]));
             else if (Forums.Find(rq.Query["showtopic"]) != null)
             {
                 Topic topic = Forums.Find(rq.Query["showtopic"]);
@@ -155,10 +166,10 @@ namespace SiteStandIn
                 rq.NotFound();
         }
 
-        void Results(Request rq, List<Topic> found, int number, string link)
+        void Results(Request rq, string id, int number)
         {
-            rq.Html(Forums.ResultsPage(found, number, size, "<div>Strona {0} z {1}</div><div>Pokazano wyniki {2} do {3} z {4}</div>",
-                t => "<a href=\"" + link + t.Id + "\">" + t.Title + "</a>"));
+            rq.Html(Forums.ResultsPage(Forums.Results(id), number, size, "<div>Strona {0} z {1}</div><div>Pokazano wyniki {2} do {3} z {4}</div>" + Forums.Next(id, number, size),
+                t => "<a href=\"index.php?showtopic=" + t.Id + "\">" + t.Title + "</a>"));
         }
     }
 
@@ -192,9 +203,11 @@ namespace SiteStandIn
                     rq.Redirect("http://" + host + "/index.php?sid=" + session.Id);
                 }
             }
+            else if (rq.Path == "/search.php" && rq["search_keywords"] != "" && session.User == null)
+                rq.Html(Forums.LoginFirst);
             else if (rq.Path == "/search.php" && rq["search_keywords"] != "")
             {
-                int id = Forums.Search(host, rq["search_keywords"]);
+                int id = Forums.Search(rq["search_keywords"]);
                 if (id == 0)
                     rq.Html(Forums.NothingFound);
                 else
@@ -212,7 +225,7 @@ namespace SiteStandIn
 
         void Results(Request rq, Session session, string id, int start)
         {
-            List<Topic> found = Forums.Results(host, id);
+            List<Topic> found = Forums.Results(id);
             int number = start / size + 1;
             int[] range = Forums.Page(found.Count, number, size);
             string header = "<span class=\"maintitle\">Znalezionych wyników: {4}</span>\n<span class=\"nav\">Strona <b>{0}</b> z <b>{1}</b></span>";

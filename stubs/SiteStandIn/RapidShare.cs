@@ -26,7 +26,8 @@ namespace SiteStandIn
             }
             else if (sub == "getaccountdetails_v1")
             {
-                HostAccount account = Hosts.Account("rapidshare.com", rq["login"], rq["password"]);
+                // The account is read from the posted form only: an address with a password in it ends up in logs.
+                HostAccount account = Hosts.Account("rapidshare.com", rq.Form["login"], rq.Form["password"]);
                 if (account != null && account.Kind == "premium" && rq["type"] == "prem")
                     rq.Html("accountid=" + account.Login + "\ntype=prem\npremkbleft=" + account.Left + "\n");
                 else if (account != null && account.Kind == "collector" && rq["type"] == "col")

@@ -43,17 +43,18 @@ namespace ralrovan.Tests
             }
         }
 
+        /// <summary>netload.in's premium2 has a password with a form's reserved characters.</summary>
         [Theory]
-        [InlineData("hotfile.com")]
-        [InlineData("netload.in")]
-        [InlineData("rapidshare.com")]
-        public void AccountDownloadResumesPartialFile(string host)
+        [InlineData("hotfile.com", "premium1", "sekret")]
+        [InlineData("netload.in", "premium2", "se&kret+1")]
+        [InlineData("rapidshare.com", "premium1", "sekret")]
+        public void AccountDownloadResumesPartialFile(string host, string login, string password)
         {
             string file = StandIn.NewFile("konto.bin", 200000);
             string link = StandIn.Upload(host, file)[0];
             string copy = file + ".part";
             File.WriteAllBytes(copy, File.ReadAllBytes(file).Take(70000).ToArray());
-            Assert.Equal(0, StartTests.Start("download", host, link, copy, "premium1", "sekret").Item1);
+            Assert.Equal(0, StartTests.Start("download", host, link, copy, login, password).Item1);
             Assert.Equal(File.ReadAllBytes(file), File.ReadAllBytes(copy));
         }
 
@@ -91,7 +92,7 @@ namespace ralrovan.Tests
             Tuple<int, string> run = StartTests.Start("upload", "netload.in", file, "premium1", "zle");
             Assert.Equal(1, run.Item1);
             Assert.Contains("Upload Failed - prepare_failed", run.Item2);
-            Assert.StartsWith("http://netload.in/datei", StandIn.Upload("netload.in", file, "premium1", "sekret")[0]);
+            Assert.StartsWith("http://netload.in/datei", StandIn.Upload("netload.in", file, "premium2", "se&kret+1")[0]);
         }
 
         [Fact]

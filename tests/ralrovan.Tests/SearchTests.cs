@@ -19,7 +19,7 @@ namespace ralrovan.Tests
         /// <summary>
         /// A broad query spans two result pages (piramida's "film" fits on one): every code of every matching topic is printed
         /// with the topic's address and its forum path, less the levels the engine skips
-        /// (below 0: only that many last levels are kept).
+        /// (below 0: only that many last levels are kept). zosia's password holds a form's reserved characters.
         /// </summary>
         [Theory]
         [InlineData("ufs.pl", "film", 1)]
@@ -29,13 +29,13 @@ namespace ralrovan.Tests
         [InlineData("uploadteam.org", "film", 0)]
         [InlineData("unlimitedfile.pl", "film", 1)]
         [InlineData("moorteam.pl", "film", 0)]
-        [InlineData("p2m4u.pl", "film", 1)]
-        [InlineData("mail2you.pl", "film", -1)]
+        [InlineData("p2m4u.pl", "film", 1, "zosia")]
+        [InlineData("mail2you.pl", "film", -1, "zosia")]
         [InlineData("piramida.org.pl", "film", 1)]
         [InlineData("piramida.org.pl", "zestaw", 1)]
-        public void BroadQueryFindsEveryCode(string engine, string query, int skippedLevels)
+        public void BroadQueryFindsEveryCode(string engine, string query, int skippedLevels, string user = "jan")
         {
-            Tuple<int, string> run = StartTests.Start("search", engine, query, "jan", "tajne123");
+            Tuple<int, string> run = StartTests.Start("search", engine, query, user, Forums.Users[user]);
             Assert.Equal(0, run.Item1);
             string[] lines = run.Item2.Split('\n').Where(l => l.Contains("\t")).ToArray();
             int expected = 0;

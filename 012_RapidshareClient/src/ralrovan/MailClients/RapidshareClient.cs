@@ -46,9 +46,9 @@ namespace ralrovan.MailClients {
 
         string FullUrlEncode(string text) {
             string url = "";
-            Byte[] bytes = System.Text.Encoding.ASCII.GetBytes(text);
+            Byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
             foreach (Byte c in bytes)
-                url = url + "%" + Convert.ToString(c, 16);
+                url = url + "%" + c.ToString("x2");
             return url;
         }
 
@@ -114,7 +114,7 @@ namespace ralrovan.MailClients {
             string[] st = mh.strLink.Split('/');
             string html = httpClient.GETResponse("http://api.rapidshare.com/cgi-bin/rsapi.cgi?sub=checkfiles_v1&files=" + st[st.Length - 2] + "&filenames=" + st[st.Length - 1] + "&incmd5=0");
             string[] inf = html.Split(',');
-            if (inf.Length > 1) {
+            if (inf.Length > 5) {
                 switch (inf[4]) {
                     case "0":
                     case "4": TokenText = "This file has been removed";
@@ -151,15 +151,17 @@ namespace ralrovan.MailClients {
             string userfield = "";
             if (konto.login != "") {
                 if (GetQuota().Contains("Collector"))
-                    userfield += "freeaccountid=" + konto.login + "&password=" + konto.haslo + "&";
+                    userfield += "freeaccountid=" + konto.login + "&password=" + Uri.EscapeDataString(konto.haslo) + "&";
                 else
-                    userfield += "login=" + konto.login + "&password=" + konto.haslo + "&";
+                    userfield += "login=" + konto.login + "&password=" + Uri.EscapeDataString(konto.haslo) + "&";
             }
             userfield += "toolmode2=1";
 
             httpClient.referer = "http://rapidshare.com/";
             string html = httpClient.SendFile2(zadanie, rs_server, userfield, "filecontent", "", file, attName);
             string[] tt = html.Split('\n');
+            if (tt.Length < 3)
+                throw new Exception("Upload Failed - " + html);
             zadanie.hc.HashCodeClear = tt[1];
 
             zadanie.hc.EditPassword = tt[2];
@@ -172,13 +174,13 @@ namespace ralrovan.MailClients {
         public override string GetQuota() {
             if (konto.login == "")
                 return "Free account";
-            string html = httpClient.GETResponse("http://api.rapidshare.com/cgi-bin/rsapi.cgi?sub=getaccountdetails_v1&type=prem&login=" + konto.login + "&password=" + Uri.EscapeDataString(konto.haslo ?? ""));
+            string html = httpClient.POSTResponse("http://api.rapidshare.com/cgi-bin/rsapi.cgi", "sub=getaccountdetails_v1&type=prem&login=" + Uri.EscapeDataString(konto.login) + "&password=" + Uri.EscapeDataString(konto.haslo ?? ""));
             string tr = Regex.Match(html, @"premkbleft=(\d+)").Groups[1].Value;
             if ( tr != "") {
                 long tmp = long.Parse(tr) * 1024;
                 return "Traffic left: " + Tools.ReadableSize(tmp);
             }
-            html = httpClient.GETResponse("http://api.rapidshare.com/cgi-bin/rsapi.cgi?sub=getaccountdetails_v1&type=col&login=" + konto.login + "&password=" + Uri.EscapeDataString(konto.haslo ?? ""));
+            html = httpClient.POSTResponse("http://api.rapidshare.com/cgi-bin/rsapi.cgi", "sub=getaccountdetails_v1&type=col&login=" + Uri.EscapeDataString(konto.login) + "&password=" + Uri.EscapeDataString(konto.haslo ?? ""));
             if (html.Contains("type=col"))
                 return "Collector's account";
             throw new Exception("Account invalid!");
