@@ -12,44 +12,18 @@ namespace ralrovan.Search
         #endregion
 
         #region Wydarzenia
-        private SearchProgressHandler _event_SearchProgressEvent;
-        public event SearchProgressHandler SearchProgressEvent
-        {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add
-            {
-                _event_SearchProgressEvent += value;
-            }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove
-            {
-                _event_SearchProgressEvent -= value;
-            }
-        }
+        public event SearchProgressHandler SearchProgressEvent;
         public void OnSearchProgress(SearchProgressEventArgs e)
         {
-            if (_event_SearchProgressEvent != null)
-                _event_SearchProgressEvent(this, e);
+            if (SearchProgressEvent != null)
+                SearchProgressEvent(this, e);
         }
 
-        private SearchFoundHandler _event_SearchFoundEvent;
-        public event SearchFoundHandler SearchFoundEvent
-        {
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            add
-            {
-                _event_SearchFoundEvent += value;
-            }
-            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-            remove
-            {
-                _event_SearchFoundEvent -= value;
-            }
-        }
+        public event SearchFoundHandler SearchFoundEvent;
         public void OnSearchFound(SearchFoundEventArgs e)
         {
-            if (_event_SearchFoundEvent != null)
-                _event_SearchFoundEvent(this, e);
+            if (SearchFoundEvent != null)
+                SearchFoundEvent(this, e);
         }
         #endregion
 

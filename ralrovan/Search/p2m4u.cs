@@ -2,44 +2,18 @@ namespace ralrovan.Search
 {
     public class p2m4u : SearchEngine
     {
-        private SearchProgressHandler m_SearchProgressEvent;
-
-        public event SearchProgressHandler SearchProgressEvent
-        {
-            add
-            {
-                m_SearchProgressEvent += value;
-            }
-
-            remove
-            {
-                m_SearchProgressEvent -= value;
-            }
-        }
+        public event SearchProgressHandler SearchProgressEvent;
 
         public void OnSearchProgress(SearchProgressEventArgs e)
         {
-            if (m_SearchProgressEvent != null) m_SearchProgressEvent(this, e);
+            if (SearchProgressEvent != null) SearchProgressEvent(this, e);
         }
 
-        private SearchFoundHandler m_SearchFoundEvent;
-
-        public event SearchFoundHandler SearchFoundEvent
-        {
-            add
-            {
-                m_SearchFoundEvent += value;
-            }
-
-            remove
-            {
-                m_SearchFoundEvent -= value;
-            }
-        }
+        public event SearchFoundHandler SearchFoundEvent;
 
         public void OnSearchFound(SearchFoundEventArgs e)
         {
-            if (m_SearchFoundEvent != null) m_SearchFoundEvent(this, e);
+            if (SearchFoundEvent != null) SearchFoundEvent(this, e);
         }
 
         private string m_name;
