@@ -1,3 +1,6 @@
+using System;
+using System.Text.RegularExpressions;
+
 namespace ralrovan.Search
 {
     public class p2m4u : SearchEngine
@@ -31,25 +34,25 @@ namespace ralrovan.Search
         public void Search(string query, string login, string pass)
         {
             HttpClient cl = new HttpClient();
-            string r = cl.POSTResponse("http://p2m4u.pl/index.php?form=UserLogin", "loginUsername=" + Tools.UrlEncode(login) + "&loginPassword=" + Tools.UrlEncode(pass) + "&url=%2Findex.php&s=" + System.Guid.NewGuid().ToString().Replace("-", "") + "&x=14&y=12&useCookies=1");
+            string r = cl.POSTResponse("http://p2m4u.pl/index.php?form=UserLogin", "loginUsername=" + Tools.UrlEncode(login) + "&loginPassword=" + Tools.UrlEncode(pass) + "&url=%2Findex.php&s=" + Guid.NewGuid().ToString().Replace("-", "") + "&x=14&y=12&useCookies=1");
 
             OnSearchProgress(new SearchProgressEventArgs(10));
 
             r = cl.POSTResponse("http://p2m4u.pl/index.php?form=search", "q=" + Tools.UrlEncode(query) + "&x=5&y=7&types%5B%5D=post");
-            if (r.Contains("nie znaleziono")) throw new System.Exception(Lang.GetValue("Search", "NothingFound"));
+            if (r.Contains("nie znaleziono")) throw new Exception(Lang.GetValue("Search", "NothingFound"));
 
             OnSearchProgress(new SearchProgressEventArgs(20));
 
-            System.Text.RegularExpressions.MatchCollection m = System.Text.RegularExpressions.Regex.Matches(r, @"index\.php\?page=Thread&amp;postID=(\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            System.Text.RegularExpressions.MatchCollection p = System.Text.RegularExpressions.Regex.Matches(r, @"Strona (\d+) z (\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            MatchCollection m = Regex.Matches(r, @"index\.php\?page=Thread&amp;postID=(\d+)", RegexOptions.IgnoreCase);
+            MatchCollection p = Regex.Matches(r, @"Strona (\d+) z (\d+)", RegexOptions.IgnoreCase);
 
             int pages = 1;
 
-            p = System.Text.RegularExpressions.Regex.Matches(r, @"rezultatów (\d+)-(\d+) z (\d+)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            p = Regex.Matches(r, @"rezultatów (\d+)-(\d+) z (\d+)", RegexOptions.IgnoreCase);
             int count = 0;
             try
             {
-                count = System.Convert.ToInt32(p[0].Groups[3].Value);
+                count = Convert.ToInt32(p[0].Groups[3].Value);
             }
             catch
             {
@@ -67,7 +70,7 @@ namespace ralrovan.Search
                     r = cl.GETResponse("http://p2m4u.pl/index.php?page=Thread&postID="+m[j].Groups[1].Value);
                     string pt = r;
 
-                    r = System.Text.RegularExpressions.Regex.Replace(r, @"<(.|\n)*?>", string.Empty);
+                    r = Regex.Replace(r, @"<(.|\n)*?>", string.Empty);
 
                     r = r.Replace("&lt;", "<");
                     r = r.Replace("&gt;", ">");
@@ -77,7 +80,7 @@ namespace ralrovan.Search
                     r = r.Replace("&#60;", "<");
                     r = r.Replace("&#62;", ">");
                     
-                    p = System.Text.RegularExpressions.Regex.Matches(r, @"(<<.*?>>)|(Ralrovan://\|.*?\|/)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                    p = Regex.Matches(r, @"(<<.*?>>)|(Ralrovan://\|.*?\|/)", RegexOptions.IgnoreCase);
 
                     for (ushort x = 0; x < p.Count; x++)
                     {
@@ -85,24 +88,24 @@ namespace ralrovan.Search
                         string categories = pt.Substring(pt.IndexOf(@"<ul class=""breadCrumbs"">"));
                         categories = categories.Remove(categories.IndexOf(@"</ul>"));
 
-                        string[] cats = categories.Split(new string[] { @"&raquo;" }, System.StringSplitOptions.RemoveEmptyEntries);
+                        string[] cats = categories.Split(new string[] { @"&raquo;" }, StringSplitOptions.RemoveEmptyEntries);
                         categories = "";
                         for (int z = 2; z < cats.Length; z++)
                         {
                             if (!cats[z].Contains(@"<span "))
                             {
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], @"<(.|\n)*?>", string.Empty);
+                                cats[z] = Regex.Replace(cats[z], @"<(.|\n)*?>", string.Empty);
                                 cats[z] = cats[z].Replace("\r", "");
                                 cats[z] = cats[z].Replace("\n", "");
                                 cats[z] = cats[z].Replace("\t", "");
                                 cats[z] = cats[z].Replace("&#347;", "ś");
                                 cats[z] = cats[z].Replace("&#263;", "ć");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "Pe.ne", "Pełne");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "Kr.tkometra.owe", "Krótkometrażowe");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "Pe.nometra.owe", "Pełnometrażowe");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "Pojedy.cze", "Pojedyńcze");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "U.ytkowe", "Użytkowe");
-                                cats[z] = System.Text.RegularExpressions.Regex.Replace(cats[z], "Pe.ne", "Pełne");
+                                cats[z] = Regex.Replace(cats[z], "Pe.ne", "Pełne");
+                                cats[z] = Regex.Replace(cats[z], "Kr.tkometra.owe", "Krótkometrażowe");
+                                cats[z] = Regex.Replace(cats[z], "Pe.nometra.owe", "Pełnometrażowe");
+                                cats[z] = Regex.Replace(cats[z], "Pojedy.cze", "Pojedyńcze");
+                                cats[z] = Regex.Replace(cats[z], "U.ytkowe", "Użytkowe");
+                                cats[z] = Regex.Replace(cats[z], "Pe.ne", "Pełne");
                                 
                                 if (cats[z].StartsWith(" ")) cats[z] = cats[z].Substring(1);
                                 if (cats[z].EndsWith(" ")) cats[z] = cats[z].Remove(cats[z].Length - 1);
