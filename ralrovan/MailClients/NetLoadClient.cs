@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Drawing;
 using System.Web;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -98,7 +97,7 @@ namespace ralrovan.MailClients
 
                 if (captcha != "http://netload.in/")
                 {
-                    string code = new ralrovan.EnterToken((Image)httpClient.ImageResponse(captcha), "", "").Ret()[0];
+                    string code = new ralrovan.EnterToken(httpClient.ImageResponse(captcha), "", "").Ret()[0];
                     string file_id = Tools.GetHTMLVar(site, "file_id");
                     int diff = (int)(timeout - DateTime.Now.Subtract(timer).TotalMilliseconds);
                     if (diff > 0)

@@ -81,7 +81,7 @@ namespace ralrovan.MailClients
 					if (c.R > 165 && c.G > 165 && c.B > 165) btm.SetPixel(i, j, Color.White);
 				}
 
-			EnterToken(new TokenEventArgs((Image)btm));
+			EnterToken(new TokenEventArgs(btm));
 			btm.Dispose();
 
 			string encLogin = WebUtility.UrlEncode(login);

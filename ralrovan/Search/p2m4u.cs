@@ -64,7 +64,7 @@ namespace ralrovan.Search
             for (ushort i = 1; i <= pages; i++)
             {
                 string lastID = "";
-                for (ushort j = 0; j < m.Count; j++) { int val = (int)((float)pr / ((float)count / 80) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
+                for (ushort j = 0; j < m.Count; j++) { int val = (int)(pr / ((float)count / 80) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
                 {
                     lastID = m[j].Groups[1].Value;
                     r = cl.GETResponse("http://p2m4u.pl/index.php?page=Thread&postID="+m[j].Groups[1].Value);

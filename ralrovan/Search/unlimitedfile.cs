@@ -63,7 +63,7 @@ namespace ralrovan.Search
 
             // Sprawdzamy ile stron, ile wszystkich wynikow
             mCol = Regex.Matches(html, @"Strona (\d+) z (\d+)", RegexOptions.IgnoreCase);
-            int nPages = Convert.ToInt32(1);
+            int nPages = 1;
 
             mCol = Regex.Matches(html, @"wyniki (\d+) do (\d+) z (\d+)", RegexOptions.IgnoreCase);
             int nCount;
