@@ -32,20 +32,20 @@ namespace ralrovan.Search
         public void Search(string query, string login, string pass)
         {
             //logowanie się na forum
-            HttpClient HTTPClient = new HttpClient();
+            HttpClient http = new HttpClient();
             string response;
 
-            response = HTTPClient.POSTResponse("http://moor-p2m.pl/login.php?do=login", "vb_login_username=" + Tools.UrlEncode(login) + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
+            response = http.POSTResponse("http://moor-p2m.pl/login.php?do=login", "vb_login_username=" + Tools.UrlEncode(login) + "&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" + Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(Tools.StrToEnt(pass)));
             OnSearchProgress(new SearchProgressEventArgs(10));
             if (response.Contains("invalid username"))
                 throw new Exception(Lang.GetValue("Search", "BadUsernameOrPassword"));
             else if (Regex.IsMatch(response, "Z.a nazwa u.ytkownika lub has.o. Przekroczy.e. dopuszczaln. ilo.. z.ych logowa.! Prosimy odczeka. 15 min przed nast.pn. pr.b. Nie zapominaj o tym .e pole has.a rozpoznaje wielko.. liter") || response.Contains("taj moje logowanie"))
                 throw new Exception(Lang.GetValue("Search", "MaxLoginTriesExceed"));
 
-            response = HTTPClient.GETResponse("http://moor-p2m.pl");
+            response = http.GETResponse("http://moor-p2m.pl");
             string securitytoken = Regex.Match(response, "name=\"securitytoken\" value=\"(.*?)\"").Groups[1].Value;
 
-            response = HTTPClient.POSTResponse("http://moor-p2m.pl/search.php?do=process", "do=process&quicksearch=1&childforums=1&exactname=1&s=&securitytoken=" + securitytoken + "&query=" + Tools.UrlEncode(query) + "&showposts=0");
+            response = http.POSTResponse("http://moor-p2m.pl/search.php?do=process", "do=process&quicksearch=1&childforums=1&exactname=1&s=&securitytoken=" + securitytoken + "&query=" + Tools.UrlEncode(query) + "&showposts=0");
             OnSearchProgress(new SearchProgressEventArgs(20));
             if (response.Contains("nie znaleziono"))
                 throw new Exception(Lang.GetValue("Search", "NothingFound"));
@@ -90,8 +90,8 @@ namespace ralrovan.Search
                 if (i > 1)
                 {
                     //Get next page
-                    HTTPClient.Clean();
-                    response = HTTPClient.GETResponse("http://moor-p2m.pl/search.php?page=" + i.ToString() + "&searchid=" + SearchId);
+                    http.Clean();
+                    response = http.GETResponse("http://moor-p2m.pl/search.php?page=" + i.ToString() + "&searchid=" + SearchId);
                     MC_Topics = Regex.Matches(response, "showthread\\.php\\?t=(\\d+)", RegexOptions.IgnoreCase);
                 }
 
@@ -105,7 +105,7 @@ namespace ralrovan.Search
                         continue;
                     _prev_topicid = MC_Topics[i2].Groups[1].Value;
 
-                    response = HTTPClient.GETResponse("http://moor-p2m.pl/showthread.php?t=" + MC_Topics[i2].Groups[1].Value);
+                    response = http.GETResponse("http://moor-p2m.pl/showthread.php?t=" + MC_Topics[i2].Groups[1].Value);
                     string response_orgi = response;
 
                     //Get topic content        
@@ -152,7 +152,7 @@ namespace ralrovan.Search
                     LinksScanned++;
                 }
             }
-            HTTPClient.Clean();
+            http.Clean();
         }
     }
 }

@@ -98,7 +98,7 @@ namespace ralrovan.Search
                     matches1 = Regex.Matches(response, @"(<<.*?>>)|(Ralrovan://\|.*?\|/)", RegexOptions.IgnoreCase);
                     for (ushort o1 = 0; o1 < matches1.Count; o1++)
                     {
-                        string cut = matches1[o1].Groups[0].Value;
+                        string code = matches1[o1].Groups[0].Value;
                         string cat = resp.Substring(resp.IndexOf(@"<div class=""navigation"">"));
                         cat = cat.Remove(cat.IndexOf("</div>"));
                         string[] cats = cat.Split(new string[] { " / " }, StringSplitOptions.RemoveEmptyEntries);
@@ -119,7 +119,7 @@ namespace ralrovan.Search
                             }
                         }
 
-                        this.OnSearchFound(new SearchFoundEventArgs(cut, "http://moorteam.pl/showthread.php?tid=" + matches[i].Groups[1].Value, cat));
+                        this.OnSearchFound(new SearchFoundEventArgs(code, "http://moorteam.pl/showthread.php?tid=" + matches[i].Groups[1].Value, cat));
                     }
                     parsed++;
                 }

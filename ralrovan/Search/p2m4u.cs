@@ -59,16 +59,16 @@ namespace ralrovan.Search
                 count = m.Count;
             }
 
-            int pr = 0;
+            int fetched = 0;
 
             for (ushort i = 1; i <= pages; i++)
             {
                 string lastID = "";
-                for (ushort j = 0; j < m.Count; j++) { int val = (int)(pr / ((float)count / 80) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
+                for (ushort j = 0; j < m.Count; j++) { int val = (int)(fetched / ((float)count / 80) + 20); OnSearchProgress(new SearchProgressEventArgs(val)); if (m[j].Groups[1].Value != lastID)
                 {
                     lastID = m[j].Groups[1].Value;
                     r = cl.GETResponse("http://p2m4u.pl/index.php?page=Thread&postID="+m[j].Groups[1].Value);
-                    string pt = r;
+                    string page = r;
 
                     r = Regex.Replace(r, @"<(.|\n)*?>", string.Empty);
 
@@ -85,7 +85,7 @@ namespace ralrovan.Search
                     for (ushort x = 0; x < p.Count; x++)
                     {
                         string fileTag = p[x].Groups[0].Value;
-                        string categories = pt.Substring(pt.IndexOf(@"<ul class=""breadCrumbs"">"));
+                        string categories = page.Substring(page.IndexOf(@"<ul class=""breadCrumbs"">"));
                         categories = categories.Remove(categories.IndexOf(@"</ul>"));
 
                         string[] cats = categories.Split(new string[] { @"&raquo;" }, StringSplitOptions.RemoveEmptyEntries);
@@ -116,7 +116,7 @@ namespace ralrovan.Search
                         }
                         OnSearchFound(new SearchFoundEventArgs(fileTag, "http://p2m4u.pl/index.php?page=Thread&postID=" + m[j].Groups[1].Value, categories));
                     }
-                    pr++;
+                    fetched++;
                 } }
             }
             cl.Clean();

@@ -36,10 +36,10 @@ namespace ralrovan.Search
         /// <param name="pass">Пароль пользователя</param>
         public void Search(string query, string login, string pass)
 		{
-			ralrovan.HttpClient g = new ralrovan.HttpClient();
+			ralrovan.HttpClient http = new ralrovan.HttpClient();
 			string s;
 
-			s = g.POSTResponse("http://p2m.com.pl/login.php?do=login",
+			s = http.POSTResponse("http://p2m.com.pl/login.php?do=login",
 								"vb_login_username=" + Tools.UrlEncode(login) +
 								"&cookieuser=0&vb_login_password=&s=&do=login&vb_login_md5password=" +
 								Tools.MD5(pass) + "&vb_login_md5password_utf=" + Tools.MD5(ralrovan.Tools.StrToEnt(pass))
@@ -49,7 +49,7 @@ namespace ralrovan.Search
 			if (s.Contains("invalid username")) throw new Exception(Lang.GetValue("Search", "BadUsernameOrPassword"));
 			if (Regex.IsMatch(s, "Z.a nazwa u.ytkownika lub has.o. Przekroczy.e. dopuszczaln. ilo.. z.ych logowa.! Prosimy odczeka. 15 min przed nast.pn. pr.b. Nie zapominaj o tym .e pole has.a rozpoznaje wielko.. liter") || s.Contains("taj moje logowanie")) throw new Exception(Lang.GetValue("Search", "MaxLoginTriesExceed"));
 
-			s = g.POSTResponse("http://p2m.com.pl/search.php?do=process", "do=process&quicksearch=1&childforums=1&exactname=1&s=&query=" + ralrovan.Tools.UrlEncode(query) + "&showposts=0");
+			s = http.POSTResponse("http://p2m.com.pl/search.php?do=process", "do=process&quicksearch=1&childforums=1&exactname=1&s=&query=" + ralrovan.Tools.UrlEncode(query) + "&showposts=0");
 			OnSearchProgress(new SearchProgressEventArgs(20));
 
 			if (s.Contains("nie znaleziono")) throw new Exception(Lang.GetValue("Search", "NothingFound"));
@@ -64,7 +64,7 @@ namespace ralrovan.Search
 				throw new Exception(Lang.GetValue("Main", "Error") + ": " + e.Message);
 			}
 
-			s = g.POSTResponse("http://p2m.com.pl/search.php?searchid=" + SearchId, "searchid=" + SearchId);
+			s = http.POSTResponse("http://p2m.com.pl/search.php?searchid=" + SearchId, "searchid=" + SearchId);
             OnSearchProgress(new SearchProgressEventArgs(30));
 
 			MatchCollection mcTopics = Regex.Matches(s, "-(\\d+)\\.html\\?highlight=", RegexOptions.IgnoreCase);
@@ -97,8 +97,8 @@ namespace ralrovan.Search
             {
                 if (i > 1)
                 {
-                    g.Clean();
-                    s = g.POSTResponse("http://p2m.com.pl/search.php?page=" + i.ToString() + "&searchid=" + SearchId, "searchid="+SearchId);
+                    http.Clean();
+                    s = http.POSTResponse("http://p2m.com.pl/search.php?page=" + i.ToString() + "&searchid=" + SearchId, "searchid="+SearchId);
 
                     mcTopics = Regex.Matches(s, "showthread.php\\?t=(\\d+)", RegexOptions.IgnoreCase);
                 }
@@ -111,7 +111,7 @@ namespace ralrovan.Search
 
 					prevs = mcTopics[x].Groups[1].Value;
 
-					s = g.GETResponse("http://p2m.com.pl/showthread.php?t=" + mcTopics[x].Groups[1].Value);
+					s = http.GETResponse("http://p2m.com.pl/showthread.php?t=" + mcTopics[x].Groups[1].Value);
 
 					string page = s;
 
@@ -122,10 +122,10 @@ namespace ralrovan.Search
 					s = s.Replace("\r", "");
 					s = s.Replace("\n", "");
 
-					MatchCollection mcCards = Regex.Matches(s, "(<<.*?>>)|(Ralrovan://\\|.*?\\|/)", RegexOptions.IgnoreCase);
-					for (UInt16 c = 0; c < mcCards.Count; c++)
+					MatchCollection mcCodes = Regex.Matches(s, "(<<.*?>>)|(Ralrovan://\\|.*?\\|/)", RegexOptions.IgnoreCase);
+					for (UInt16 c = 0; c < mcCodes.Count; c++)
 					{
-						string url = mcCards[c].Groups[0].Value;
+						string code = mcCodes[c].Groups[0].Value;
 
                         string breadcrumb = page.Substring(page.IndexOf("history.back(1); return false;"));
                         breadcrumb = breadcrumb.Remove(breadcrumb.IndexOf("</tr>"));
@@ -142,13 +142,13 @@ namespace ralrovan.Search
                             breadcrumb += BC[z];
                         }
 
-						OnSearchFound(new SearchFoundEventArgs(url, "http://p2m.com.pl/showthread.php?t=" + mcTopics[x].Groups[1].Value, breadcrumb));
+						OnSearchFound(new SearchFoundEventArgs(code, "http://p2m.com.pl/showthread.php?t=" + mcTopics[x].Groups[1].Value, breadcrumb));
 					}
 					PercentCounter++;
 				}
 			}
 			
-			g.Clean();
+			http.Clean();
 		}
     }
 }

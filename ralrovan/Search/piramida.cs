@@ -64,12 +64,12 @@ namespace ralrovan.Search
 			
 			List<int> currentUrls = new List<int>();
 			
-			int results_count = 0;
+			int pages_count = 0;
 			
 			try{
-				results_count = int.Parse(Regex.Matches(html.Replace("<b>","").Replace("</b>",""), @"Strona (\d+) z (\d+)")[0].Groups[2].Value);
+				pages_count = int.Parse(Regex.Matches(html.Replace("<b>","").Replace("</b>",""), @"Strona (\d+) z (\d+)")[0].Groups[2].Value);
 			}
-			catch{ results_count = 1; }
+			catch{ pages_count = 1; }
 			
 			results = Regex.Matches(html, @"Znalezionych wynik.w: (\d+)");
 			
@@ -80,12 +80,12 @@ namespace ralrovan.Search
 			
 			int progres=0;
 			
-			for(int result=1; result<= results_count; result++)
+			for(int page=1; page<= pages_count; page++)
 			{
-				if(result>1)
+				if(page>1)
 				{
 					webClient.Clean();
-					html = webClient.GETResponse("http://piramida.org.pl/search.php?search_id="+search_id+"&sid="+sid+"&start="+(result-1)*25);
+					html = webClient.GETResponse("http://piramida.org.pl/search.php?search_id="+search_id+"&sid="+sid+"&start="+(page-1)*25);
 					viewtopics = Regex.Matches(html,@"viewtopic\.php\?t=(\d+)&amp;high", RegexOptions.IgnoreCase);
 				}
 				
