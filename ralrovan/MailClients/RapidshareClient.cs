@@ -61,8 +61,8 @@ namespace ralrovan.MailClients {
                 if (webRes.ContentType.Contains("text/html")) {
                     string html = httpClient.GetStringFromResponse();
                     if (html.Contains("name=\"dlf\" action=\"")) {
-                        string Linkownika = Regex.Match(html, @"name=""dlf"" action=""(.*?)""").Groups[1].Value;
-                        webRes = httpClient.StreamResponse2(Linkownika, start, optionset + "&mirror=1");
+                        string link = Regex.Match(html, @"name=""dlf"" action=""(.*?)""").Groups[1].Value;
+                        webRes = httpClient.StreamResponse2(link, start, optionset + "&mirror=1");
 
 
                     } else if (html.Contains("Your Premium Account has not been found")) {
@@ -95,10 +95,10 @@ namespace ralrovan.MailClients {
                 }
 
                 if (html.Contains("name=\"dlf\" action=\"")) {
-                    string Linkownika = Regex.Match(html, @"name=""dlf"" action=""(.*?)""").Groups[1].Value;
-                    int start2 = int.Parse(Regex.Match(html, @"var c=(\d+);").Groups[1].Value);
-                    EnterToken(new TokenEventArgs(null, start2 * 1000, Parent));
-                    return httpClient.StreamResponse2(Linkownika, 0);
+                    string link = Regex.Match(html, @"name=""dlf"" action=""(.*?)""").Groups[1].Value;
+                    int wait = int.Parse(Regex.Match(html, @"var c=(\d+);").Groups[1].Value);
+                    EnterToken(new TokenEventArgs(null, wait * 1000, Parent));
+                    return httpClient.StreamResponse2(link, 0);
                 }
             }
             return httpClient.StreamResponse2(mh.strLink, start);
@@ -159,12 +159,12 @@ namespace ralrovan.MailClients {
 
             httpClient.referer = "http://rapidshare.com/";
             string html = httpClient.SendFile2(zadanie, rs_server, userfield, "filecontent", "", file, attName);
-            string[] tt = html.Split('\n');
-            if (tt.Length < 3)
+            string[] lines = html.Split('\n');
+            if (lines.Length < 3)
                 throw new Exception("Upload Failed - " + html);
-            zadanie.hc.HashCodeClear = tt[1];
+            zadanie.hc.HashCodeClear = lines[1];
 
-            zadanie.hc.EditPassword = tt[2];
+            zadanie.hc.EditPassword = lines[2];
 
             if (zadanie.hc.HashCodeClear.EndsWith(".html")) {
                 zadanie.hc.HashCodeClear = zadanie.hc.HashCodeClear.Remove(zadanie.hc.HashCodeClear.Length - 5);

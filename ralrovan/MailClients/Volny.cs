@@ -106,9 +106,9 @@ namespace ralrovan.MailClients
 			if (url.Contains("?")) url = url.Remove(httpClient.myResponse.ResponseUri.OriginalString.IndexOf("?")).Replace("login.php", "compose.php");
 			string page = httpClient.GETResponse(url + "?mode=new");
 
-			string email = Regex.Match(page, "name=\"astore_uid\" value=\"([a-f0-9]*)\"").Groups[1].Value;
+			string astoreUid = Regex.Match(page, "name=\"astore_uid\" value=\"([a-f0-9]*)\"").Groups[1].Value;
 			var rnd = new Random();
-			string t = "astore_uid=" + WebUtility.UrlEncode(email) + "&re_message_id=&re_references=&folder=&sort=&html_mode=&from=0&to=" + WebUtility.UrlEncode(To) + "&addrbook_to=&cc=&addrbook_cc=&bcc=&addrbook_bcc=&subject=" + WebUtility.UrlEncode(subject) + "&priority=0&msg=" + WebUtility.UrlEncode(text) + "&copyfolder=Sent&spellcheck_lang=&spellcheck=0&attach.x=" + rnd.Next(119) + "&attach.y=" + rnd.Next(21);
+			string t = "astore_uid=" + WebUtility.UrlEncode(astoreUid) + "&re_message_id=&re_references=&folder=&sort=&html_mode=&from=0&to=" + WebUtility.UrlEncode(To) + "&addrbook_to=&cc=&addrbook_cc=&bcc=&addrbook_bcc=&subject=" + WebUtility.UrlEncode(subject) + "&priority=0&msg=" + WebUtility.UrlEncode(text) + "&copyfolder=Sent&spellcheck_lang=&spellcheck=0&attach.x=" + rnd.Next(119) + "&attach.y=" + rnd.Next(21);
 			page = httpClient.SendFile2(zadanie, url, t, "file_1", "", file, attName);
 			t = t.Replace("attach", "send");
 			page = httpClient.POSTResponse(url, t);
