@@ -175,21 +175,10 @@ namespace SiteStandIn
             List<Topic> found = Forums.Results(rq["searchid"]);
             int number = rq["page"] == "" ? 1 : int.Parse(rq["page"]);
             int size = rq["pp"] == "" ? PageSize : int.Parse(rq["pp"]);
-            int[] range = Forums.Page(found.Count, number, size);
             bool titles = number == 1 && (host == "fuzja.com" || host == "p2m.com.pl");
-            StringBuilder html = new StringBuilder("<html><body>\n<div class=\"pagenav\">Strona " + number + " z " + range[0] + "</div>\n");
-            html.Append("<div>Pokazano wyniki " + range[1] + " do " + range[2] + " z " + found.Count + "</div>\n");
-            if (number < range[0])
-                html.Append("<a href=\"search.php?searchid=" + rq["searchid"] + "&amp;pp=" + size + "&amp;page=" + (number + 1) + "\">Następna</a>\n");
-            for (int i = range[1] - 1; i < range[2]; i++)
-            {
-                Topic topic = found[i];
-                string address = "showthread.php?t=" + topic.Id;
-                if (titles)
-                    address = (host == "fuzja.com" ? "f" + topic.Path.Length + "/" + topic.Id + "-" + Forums.Slug(topic.Title) : Forums.Slug(topic.Title) + "-" + topic.Id) + ".html?highlight=";
-                html.Append("<a href=\"" + address + "\">" + topic.Title + "</a>\n");
-            }
-            rq.Html(html.Append("</body></html>").ToString());
+            string next = number < Forums.Page(found.Count, number, size)[0] ? "\n<a href=\"search.php?searchid=" + rq["searchid"] + "&amp;pp=" + size + "&amp;page=" + (number + 1) + "\">Następna</a>" : "";
+            rq.Html(Forums.ResultsPage(found, number, size, "<div class=\"pagenav\">Strona {0} z {1}</div>\n<div>Pokazano wyniki {2} do {3} z {4}</div>" + next,
+                t => "<a href=\"" + (titles ? (host == "fuzja.com" ? "f" + t.Path.Length + "/" + t.Id + "-" + Forums.Slug(t.Title) : Forums.Slug(t.Title) + "-" + t.Id) + ".html?highlight=" : "showthread.php?t=" + t.Id) + "\">" + t.Title + "</a>"));
         }
 
         void Topic(Request rq, Topic topic, bool thanked)
