@@ -177,7 +177,8 @@ namespace SiteStandIn
             int size = rq["pp"] == "" ? PageSize : int.Parse(rq["pp"]);
             bool titles = number == 1 && (host == "fuzja.com" || host == "p2m.com.pl");
             string next = number < Forums.Page(found.Count, number, size)[0] ? "\n<a href=\"search.php?searchid=" + rq["searchid"] + "&amp;pp=" + size + "&amp;page=" + (number + 1) + "\">Następna</a>" : "";
-            rq.Html(Forums.ResultsPage(found, number, size, "<div class=\"pagenav\">Strona {0} z {1}</div>\n<div>Pokazano wyniki {2} do {3} z {4}</div>" + next,
+            string navbar = "<span class=\"navbar\"><a href=\"search.php?searchid=" + rq["searchid"] + "\">Wyniki wyszukiwania</a></span>\n";
+            rq.Html(Forums.ResultsPage(found, number, size, navbar + "<div class=\"pagenav\">Strona {0} z {1}</div>\n<div>Pokazano wyniki {2} do {3} z {4}</div>" + next,
                 t => "<a href=\"" + (titles ? (host == "fuzja.com" ? "f" + t.Path.Length + "/" + t.Id + "-" + Forums.Slug(t.Title) : Forums.Slug(t.Title) + "-" + t.Id) + ".html?highlight=" : "showthread.php?t=" + t.Id) + "\">" + t.Title + "</a>"));
         }
 

@@ -17,7 +17,7 @@ namespace ralrovan.Tests
         }
 
         /// <summary>
-        /// A broad query spans two result pages (piramida's "film" fits on one): every code of every matching topic is printed
+        /// A broad query spans two result pages (piramida's "film" and every "drugi" fit on one): every code of every matching topic is printed
         /// with the topic's address and its forum path, less the levels the engine skips
         /// (below 0: only that many last levels are kept). zosia's password holds a form's reserved characters.
         /// </summary>
@@ -25,7 +25,9 @@ namespace ralrovan.Tests
         [InlineData("ufs.pl", "film", 1)]
         [InlineData("moor-p2m.pl", "film", 0)]
         [InlineData("fuzja.com", "film", 1)]
+        [InlineData("fuzja.com", "drugi", 1)]
         [InlineData("p2m.com.pl", "film", 0)]
+        [InlineData("p2m.com.pl", "drugi", 0)]
         [InlineData("uploadteam.org", "film", 0)]
         [InlineData("unlimitedfile.pl", "film", 1)]
         [InlineData("moorteam.pl", "film", 0)]
